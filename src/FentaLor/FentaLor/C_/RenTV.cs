@@ -40,7 +40,7 @@ namespace RenTV
                 if (Args.Length > 3)
                     if (Args[3] == "1") SuppressOutput = true;
                 if (DirPath == "") DirPath = ".";
-                else if (!DirPath.EndsWith(@"\")) DirPath += @"\";
+                if (!DirPath.EndsWith(Path.DirectorySeparatorChar)) DirPath += Path.DirectorySeparatorChar;
                 if (DirPath.StartsWith(@"\\"))
                 {
                     Console.WriteLine("*** Cannot use UNC paths to the SageTV recordings folder. ***");
@@ -48,12 +48,12 @@ namespace RenTV
                     return;
                 }
                 if (PhoenixPath == "") PhoenixPath = ".";
-                else if (!PhoenixPath.EndsWith(@"\")) PhoenixPath += @"\";
+                else if (!PhoenixPath.EndsWith(Path.DirectorySeparatorChar)) PhoenixPath += Path.DirectorySeparatorChar;
                 DirInfo = new DirectoryInfo(DirPath);
                 TempDirInfo = DirInfo;
                 while (TempDirInfo.Parent != null)
                 {
-                    TempDir = TempDirInfo.Root + @"@RenTV\";
+                    TempDir = TempDirInfo.Root + "@RenTV" + Path.DirectorySeparatorChar;
                     TempDirInfo = new DirectoryInfo(TempDirInfo.Parent.FullName);
                 }
                 TempDirInfo = new DirectoryInfo(TempDir);
