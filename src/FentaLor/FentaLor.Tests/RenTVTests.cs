@@ -45,9 +45,9 @@ namespace RenTV.Tests
         [Fact]
         public void RenamesRecordingsAndArtifacts()
         {
-            string Folder = NewFolder("TheSimpsons-BartsDog-1234567-0.mpg", "TheSimpsons-BartsDog-1234567-0.edl", "Movie-7654321-0.ts", "Friends-S01E02-TheOne-111-0.mpg", "HomeVideo.mpg");
+            string Folder = NewFolder("TheSimpsons-BartsDog-1234567-0.mpg", "TheSimpsons-BartsDog-1234567-0.edl", "Movie-7654321-0.ts", "The.Office-Pilot-2222222-0.ts", "Friends-S01E02-TheOne-111-0.mpg", "HomeVideo.mpg");
             string Output = Run(Folder, Folder, Stubs, "0", "0");
-            Assert.Equal(new[] { "Friends-S01E02-TheOne-111-0.mpg", "HomeVideo.mpg", "Movie-7654321-0.ts", "TheSimpsons - BartsDog-1234567-0.edl", "TheSimpsons - BartsDog-1234567-0.mpg" }, Files(Folder));
+            Assert.Equal(new[] { "Friends-S01E02-TheOne-111-0.mpg", "HomeVideo.mpg", "Movie-7654321-0.ts", "The.Office - Pilot-2222222-0.ts", "TheSimpsons - BartsDog-1234567-0.edl", "TheSimpsons - BartsDog-1234567-0.mpg" }, Files(Folder));
             Assert.Contains("Renaming TheSimpsons-BartsDog-1234567-0.mpg", Output);
             Assert.Contains("--- Done ---", Output);
             Assert.False(Directory.Exists("/@RenTV"));

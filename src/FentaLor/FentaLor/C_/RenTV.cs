@@ -71,7 +71,7 @@ namespace RenTV
                         FileData = new FileDataInfo();
                         FileData.FullName = Info.FullName;
                         FileData.FileName = Info.Name;
-                        FileData.ShortName = Info.Name.Split('.')[0];
+                        FileData.ShortName = Path.GetFileNameWithoutExtension(Info.Name);
                         FileData.AiringId = GetAiringId(Info.Name);
                         if (FileData.AiringId != "")
                         {
